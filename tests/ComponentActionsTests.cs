@@ -14,10 +14,8 @@ public class ComponentActionsTests {
     [Fact]
     public void WrongLengthIsRefusedBeforeVerification() {
         byte[] body = new byte[1000];
-        using (var server = new Loopback(body, body.Length, false)) {
-            var package = new ComponentPackage("vc2010", "Visual C++", "vcredist2010_sp1_x86.exe", server.Url("vc.exe"), SetupSafety.Hash(new MemoryStream(body)), "10.0.40219.325", 999);
-            Assert.Throws<IOException>(() => Actions().Install(package));
-        }
+        using (var server = new Loopback(body, body.Length, false))
+            Assert.Throws<IOException>(() => Actions().Install(server.Package(body, 999)));
         Assert.Contains("Загрузка Visual C++…", progress);
         Assert.DoesNotContain(progress, text => text.StartsWith("Проверка"));
     }
@@ -28,11 +26,9 @@ public class ComponentActionsTests {
         new Random(7).NextBytes(body);
         string[] before = Folders();
         ComponentActions actions = Actions();
-        using (var server = new Loopback(body, body.Length, false)) {
-            var package = new ComponentPackage("vc2010", "Visual C++", "vcredist2010_sp1_x86.exe", server.Url("vc.exe"), SetupSafety.Hash(new MemoryStream(body)), "10.0.40219.325", body.Length);
-            // The built helper is beside the tests but is not the pinned one, so it is refused.
-            Assert.Throws<IOException>(() => actions.Install(package));
-        }
+        // The built helper is beside the tests but is not the pinned one, so it is refused.
+        using (var server = new Loopback(body, body.Length, false))
+            Assert.Throws<IOException>(() => actions.Install(server.Package(body, body.Length)));
         Assert.Equal(new[] { "Загрузка Visual C++…", "Проверка Visual C++…", "Установка Visual C++…" }, progress.Distinct());
         Assert.False(actions.Unsettled);
         Assert.Equal(before, Folders());

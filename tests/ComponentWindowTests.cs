@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
 // Needs an X display: run the tests under xvfb-run.
 public class ComponentWindowTests {
-    private static ComponentPackage Package(Loopback server, byte[] body) {
-        return new ComponentPackage("vc2010", "Visual C++", "vcredist2010_sp1_x86.exe", server.Url("vc.exe"), SetupSafety.Hash(new MemoryStream(body)), "10.0.40219.325", body.Length);
-    }
-
     /// <summary>Shows the window on its own UI thread, calls <paramref name="during"/> with it, waits
     /// for the final status, then presses Close; returns the status and the button's text.</summary>
     private static string[] Show(ComponentPackage package, Action<ComponentWindow> during) {
@@ -35,14 +30,14 @@ public class ComponentWindowTests {
     public void WrongLengthEndsWithTheFailureStatus() {
         byte[] body = new byte[1000];
         using (var server = new Loopback(body, body.Length + 1, false))
-            Assert.Equal(new[] { "Не удалось установить: Visual C++. Повторить можно в настройках лаунчера", "Закрыть" }, Show(Package(server, body), window => { }));
+            Assert.Equal(new[] { "Не удалось установить: Visual C++. Повторить можно в настройках лаунчера", "Закрыть" }, Show(server.Package(body, body.Length), window => { }));
     }
 
     [Fact]
     public void CancelDuringADownloadEndsWithTheCancelledStatus() {
         byte[] body = new byte[1000];
         using (var server = new Loopback(body, body.Length, true))
-            Assert.Equal(new[] { "Установка компонентов отменена. Лаунчер установлен", "Закрыть" }, Show(Package(server, body), window => {
+            Assert.Equal(new[] { "Установка компонентов отменена. Лаунчер установлен", "Закрыть" }, Show(server.Package(body, body.Length), window => {
                 Assert.True(server.Sending.WaitOne(30000));
                 Thread.Sleep(500);
                 window.Invoke(new Action(() => ((Button)window.Controls[2]).PerformClick()));

@@ -55,7 +55,10 @@ internal sealed class Loopback : IDisposable {
         }) { IsBackground = true }.Start();
     }
 
-    internal string Url(string file) { return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/" + file; }
+    /// <summary>A vc2010 package at this server whose hash is the body's and whose size is <paramref name="size"/>.</summary>
+    internal ComponentPackage Package(byte[] body, long size) {
+        return new ComponentPackage("vc2010", "Visual C++", "vcredist2010_sp1_x86.exe", "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/vc.exe", SetupSafety.Hash(new MemoryStream(body)), "10.0.40219.325", size);
+    }
 
     public void Dispose() { stop.Set(); listener.Stop(); }
 }
