@@ -274,16 +274,16 @@ internal static class SetupComponents {
     }
 }
 internal static class UiTextNative {
-    internal const string label = "Путь содержит файловую ссылку или занят файлом";
-    internal const string label2 = "Загрузка ";
-    internal const string label3 = "Проверка ";
-    internal const string label4 = "Установка ";
-    internal const string label5 = "Компоненты для игры";
-    internal const string label6 = "Подготовка компонентов…";
+    internal const string pathLinkOrFile = "Путь содержит файловую ссылку или занят файлом";
+    internal const string downloading = "Загрузка ";
+    internal const string verifying = "Проверка ";
+    internal const string installing = "Установка ";
+    internal const string windowTitle = "Компоненты для игры";
+    internal const string preparing = "Подготовка компонентов…";
     internal const string cancel = "Отмена";
-    internal const string label7 = "Закрыть";
-    internal const string label8 = "Установка компонентов отменена. Лаунчер установлен";
-    internal const string label9 = "Компоненты установлены";
-    internal const string label10 = "Не удалось установить: ";
-    internal const string label11 = ". Повторить можно в настройках лаунчера";
+    internal const string close = "Закрыть";
+    internal const string cancelled = "Установка компонентов отменена. Лаунчер установлен";
+    internal const string installed = "Компоненты установлены";
+    internal const string failed = "Не удалось установить: ";
+    internal const string retryHint = ". Повторить можно в настройках лаунчера";
 }
