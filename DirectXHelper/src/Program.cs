@@ -99,35 +99,35 @@ internal static class DirectXHelper {
     var started = false;
     try {
       // One argument runs setup; three arguments with "extract" and a hex hash unpack the package.
-      var verified = args.Length == 3 && args[1] == "extract" &&
+      var extract = args.Length == 3 && args[1] == "extract" &&
         Regex.IsMatch(args[2], "^[a-f0-9]{64}$");
-      if (args.Length != 1 && !verified) {
+      if (args.Length != 1 && !extract) {
         Result("start", 87);
         return 0;
       }
-      var parent = Path.GetFullPath(args[0]);
+      var folder = Path.GetFullPath(args[0]);
       var temporary = Path.GetFullPath(Path.GetTempPath()).TrimEnd(
         Path.DirectorySeparatorChar
       );
-      var name = Path.GetDirectoryName(parent);
+      var parent = Path.GetDirectoryName(folder);
       // The folder must sit directly in the temp folder; trailing separators are trimmed on both
       // sides so "C:\Temp\" and "C:\Temp" compare equal.
-      if (!name.TrimEnd(Path.DirectorySeparatorChar).Equals(
+      if (!parent.TrimEnd(Path.DirectorySeparatorChar).Equals(
             temporary,
             StringComparison.OrdinalIgnoreCase
           ) ||
-          !Path.GetFileName(parent).StartsWith(
+          !Path.GetFileName(folder).StartsWith(
             "lanvolia-directx-",
             StringComparison.Ordinal
           )) {
         Result("start", 87);
         return 0;
       }
-      CheckDirectory(parent);
-      var extracted = Path.Combine(parent, "extracted");
-      if (verified) {
+      CheckDirectory(folder);
+      var extracted = Path.Combine(folder, "extracted");
+      if (extract) {
         var installer = Path.Combine(
-          parent,
+          folder,
           "directx_Jun2010_redist.exe"
         );
         if (!File.Exists(installer) ||
@@ -155,7 +155,7 @@ internal static class DirectXHelper {
           var extractInfo = new ProcessStartInfo();
           extractInfo.FileName = installer;
           extractInfo.Arguments = "/Q /C /T:\"" + extracted + "\"";
-          extractInfo.WorkingDirectory = parent;
+          extractInfo.WorkingDirectory = folder;
           extractInfo.UseShellExecute = false;
           extractInfo.CreateNoWindow = true;
           using (var extraction = Process.Start(extractInfo)) {
