@@ -249,12 +249,12 @@ internal sealed class ComponentWindow : Form {
         // While work is running, closing is refused. Cancel applies only during download and
         // verification, when canCancel is set. Aborting the request unblocks a pending read.
         button.Click+=delegate{ if(!active){Close();return;} cancelled=true;button.Enabled=false;if(actions!=null&&actions.Request!=null)actions.Request.Abort();};FormClosing+=delegate(object sender,FormClosingEventArgs e){ if(active){e.Cancel=true;if(canCancel){cancelled=true;button.Enabled=false;if(actions!=null&&actions.Request!=null)actions.Request.Abort();}}};
-        Shown+=delegate{ actions=new ComponentActions(Update,delegate{return cancelled;});ThreadPool.QueueUserWorkItem(delegate{List<string> failures=ComponentPlan.Run(plan,actions,delegate{return cancelled||actions.Unsettled;});BeginInvoke(new Action(delegate{active=false;button.Text="Закрыть";button.Enabled=true;bar.Style=ProgressBarStyle.Continuous;bar.Value=100;status.Text=cancelled?"Установка компонентов отменена. Лаунчер установлен":(failures.Count==0?"Компоненты установлены":"Не удалось установить: "+string.Join(", ",failures.ToArray())+". Повторить можно в настройках лаунчера");}));});};
+        Shown+=delegate{ actions=new ComponentActions(ShowProgress,delegate{return cancelled;});ThreadPool.QueueUserWorkItem(delegate{List<string> failures=ComponentPlan.Run(plan,actions,delegate{return cancelled||actions.Unsettled;});BeginInvoke(new Action(delegate{active=false;button.Text="Закрыть";button.Enabled=true;bar.Style=ProgressBarStyle.Continuous;bar.Value=100;status.Text=cancelled?"Установка компонентов отменена. Лаунчер установлен":(failures.Count==0?"Компоненты установлены":"Не удалось установить: "+string.Join(", ",failures.ToArray())+". Повторить можно в настройках лаунчера");}));});};
     }
     /// <summary>
     /// This runs on the worker thread, so the change is posted to the UI thread.
     /// </summary>
-    private void Update(string text,int value,bool cancellable){BeginInvoke(new Action(delegate{status.Text=text;bar.Style=cancellable?ProgressBarStyle.Continuous:ProgressBarStyle.Marquee;bar.Value=value;canCancel=cancellable;button.Enabled=cancellable&&!cancelled;}));}
+    private void ShowProgress(string text,int value,bool cancellable){BeginInvoke(new Action(delegate{status.Text=text;bar.Style=cancellable?ProgressBarStyle.Continuous:ProgressBarStyle.Marquee;bar.Value=value;canCancel=cancellable;button.Enabled=cancellable&&!cancelled;}));}
 }
 internal static class SetupComponents {
     [STAThread]
