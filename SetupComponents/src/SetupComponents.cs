@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-#pragma warning disable 618
 
 internal sealed class ComponentPackage { internal readonly string Id, Name, File, Url, Hash, Version; internal readonly long Size; internal ComponentPackage(string id,string name,string file,string url,string hash,string version,long size){Id=id;Name=name;File=file;Url=url;Hash=hash;Version=version;Size=size;} }
 internal interface IComponentActions { void Install(ComponentPackage package); }
